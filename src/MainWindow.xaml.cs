@@ -8,6 +8,7 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Controls.Primitives;
 using System.Windows.Input;
+using System.Windows.Media;
 
 namespace MusicFrameAssistant;
 
@@ -386,5 +387,11 @@ public partial class MainWindow : Window
 
         // Handled whenever a track was dragged, even if it was dropped outside any item.
         e.Handled = true;
+    }
+
+    private static T? FindAncestor<T>(DependencyObject? current) where T : DependencyObject
+    {
+        while (current is not null and not T) current = VisualTreeHelper.GetParent(current);
+        return current as T;
     }
 }

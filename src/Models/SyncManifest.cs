@@ -17,3 +17,5 @@ public sealed class PlaylistManifest
     public string Name { get; set; } = "";
     public List<TrackManifest> Tracks { get; set; } = [];
 }
+
+public sealed record TrackManifest(int Order, string OriginalName, long SizeBytes, long LastWriteUtcTicks, string TargetFile);

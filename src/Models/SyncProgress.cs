@@ -2,6 +2,8 @@ using System;
 
 namespace MusicFrameAssistant.Models;
 
+public enum SyncStage { Preparing, Copying, Verifying, Completed }
+
 public sealed record SyncProgress(
     SyncStage Stage,
     string Message,

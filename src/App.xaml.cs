@@ -1,0 +1,7 @@
+using System.Windows;
+
+namespace MusicFrameAssistant;
+
+public partial class App : Application
+{
+}
