@@ -46,6 +46,8 @@ public sealed class SyncTests
         Assert.Equal(["a.mp3", "b.mp3"], listed.Tracks.Select(t => t.OriginalName));
         Assert.Equal(["a", "未知创作者"], new[] { listed.Tracks[0].Title, listed.Tracks[0].Artist });
         Assert.Equal(["01", "02", "03"], export.Playlists.Select(p => p.Folder));
+        var manifest = JsonSerializer.Deserialize<SyncManifest>(File.ReadAllText(disk.PathOf(SyncService.ManifestFileName)))!;
+        Assert.Equal(new TrackManifest(2, "b.mp3", first.Tracks[1].SizeBytes, first.Tracks[1].LastWriteUtc.Ticks, "002.mp3"), manifest.Playlists["01"].Tracks[1]);
 
         var again = new Recorder();
         await _sync.SyncAsync(device, all, [first, second], again, CancellationToken.None);
