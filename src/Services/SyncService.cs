@@ -157,6 +157,8 @@ public sealed class SyncService
                 var target = Path.Combine(folder, targetNames[trackIndex]);
                 expectedTargets.Add(target);
                 var temp = target + ".musicframe-writing";
+                try
+                {
                 await CopyWithProgressAsync(staging.Resolve(track.SourcePath), temp, bytes =>
                 {
                     // Speed is reported as 0 until time has elapsed, avoiding division by zero.
@@ -169,6 +171,9 @@ public sealed class SyncService
                 // swapped device never receives the move.
                 EnsureConnected(device);
                 File.Move(temp, target, overwrite: true);
+                }
+                // A failure or cancellation leaves no partial copy on the device.
+                finally { if (File.Exists(temp)) try { File.Delete(temp); } catch { } }
                 // Progress advances by the recorded size, not by the bytes actually read.
                 completedBytes += track.SizeBytes;
                 manifests.Add(new TrackManifest(track.Order, track.OriginalFileName, track.SizeBytes, track.LastWriteUtc.Ticks, Path.GetFileName(target)));
@@ -252,6 +257,8 @@ public sealed class SyncService
             else
             {
                 var temp = target + ".musicframe-writing";
+                try
+                {
                 await CopyWithProgressAsync(staging.Resolve(track.SourcePath), temp, bytes =>
                 {
                     var speed = timer.Elapsed.TotalSeconds <= 0 ? 0 : (completedBytes + bytes) / timer.Elapsed.TotalSeconds;
@@ -259,6 +266,9 @@ public sealed class SyncService
                         completedBytes + bytes, totalBytes, speed, speed <= 0 ? null : TimeSpan.FromSeconds((totalBytes - completedBytes - bytes) / speed)));
                 }, cancellationToken);
                 File.Move(temp, target, overwrite: true);
+                }
+                // A failure or cancellation leaves no partial copy on the device.
+                finally { if (File.Exists(temp)) try { File.Delete(temp); } catch { } }
 
                 var copied = new FileInfo(target);
                 if (!copied.Exists || copied.Length != track.SizeBytes)

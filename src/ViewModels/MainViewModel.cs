@@ -635,7 +635,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         var rule = config.IsSingleSongEdition
             ? "每个宫格一首歌；统一存放于 01 文件夹，文件名为 001.mp3～016.mp3。"
             : "每个宫格一个文件夹；文件夹为 01～16，歌曲为 001.mp3、002.mp3……";
-        return $"产品型号：{config.Model}\n版本：{config.EditionDisplayName}\n宫格数量：{config.GridCount}\n设备盘符：{Device.RootPath}\n可用空间：{CapacityText}\n单歌单上限：{(config.IsSingleSongEdition ? 1 : config.MaxTracksPerPlaylist)} 首\n目录规则：{rule}\n开机音：{(config.StartupAudio is null ? "未配置" : config.StartupAudio.Folder + "/" + config.StartupAudio.File)}\n教程网址：{(string.IsNullOrWhiteSpace(config.TutorialUrl) ? _settings.TutorialUrl : config.TutorialUrl)}\n硬件ID：{config.HardwareId ?? "未配置"}";
+        return $"产品型号：{config.Model}\n版本：{config.EditionDisplayName}\n宫格数量：{config.GridCount}\n设备盘符：{Device.RootPath}\n{CapacityText}\n单歌单上限：{(config.IsSingleSongEdition ? 1 : config.MaxTracksPerPlaylist)} 首\n目录规则：{rule}\n开机音：{(config.StartupAudio is null ? "未配置" : config.StartupAudio.Folder + "/" + config.StartupAudio.File)}\n教程网址：{(string.IsNullOrWhiteSpace(config.TutorialUrl) ? _settings.TutorialUrl : config.TutorialUrl)}\n硬件ID：{config.HardwareId ?? "未配置"}";
     }
 
     private void AddActivity(string message)
