@@ -121,13 +121,12 @@ public sealed class SyncService
         }
 
         var manifest = await ReadManifestAsync(device.RootPath, cancellationToken);
-        var oldManifest = manifest;
         // Slots with no saved entry are seeded from their current state, so a missing or
         // unreadable manifest does not force a rewrite. Such slots are copied only if IsDirty or
         // if they differ from the seed.
-        SeedManifestFromCurrentState(oldManifest, allSlots, device.Config);
+        SeedManifestFromCurrentState(manifest, allSlots, device.Config);
 
-        var dirty = requested.Where(slot => !ManifestMatches(oldManifest, slot, device.Config)).ToList();
+        var dirty = requested.Where(slot => !ManifestMatches(manifest, slot, device.Config)).ToList();
         var layout = DeviceLayoutProfileFactory.Create(device.Config);
         var staging = await StagingSnapshot.CreateAsync(device.RootPath, dirty.SelectMany(x => x.Tracks), cancellationToken);
 
@@ -187,20 +186,20 @@ public sealed class SyncService
             // Manifest changes stay in memory until every dirty slot is done. If the sync fails
             // midway, the device manifest is unchanged and those slots are compared again next
             // time.
-            oldManifest.Playlists[slot.FolderName] = new PlaylistManifest { Name = slot.Name, Tracks = manifests };
-            oldManifest.HardwareId = device.Config.HardwareId;
-            oldManifest.LastCompletedUtc = DateTime.UtcNow;
+            manifest.Playlists[slot.FolderName] = new PlaylistManifest { Name = slot.Name, Tracks = manifests };
+            manifest.HardwareId = device.Config.HardwareId;
+            manifest.LastCompletedUtc = DateTime.UtcNow;
         }
 
-        oldManifest.HardwareId = device.Config.HardwareId;
-        oldManifest.LastCompletedUtc = DateTime.UtcNow;
+        manifest.HardwareId = device.Config.HardwareId;
+        manifest.LastCompletedUtc = DateTime.UtcNow;
         progress?.Report(new SyncProgress(SyncStage.Verifying, "正在写入歌单清单并复核", null, completedBytes, totalBytes, 0, TimeSpan.Zero));
         try
         {
             // The manifest is written before the playlist list. IsDirty is cleared and older
             // metadata is deleted only after both writes succeed.
-            await WriteJsonAtomicallyAsync(Path.Combine(device.RootPath, ManifestFileName), oldManifest, cancellationToken);
-            await WriteJsonAtomicallyAsync(Path.Combine(device.RootPath, PlaylistListFileName), BuildExport(device, allSlots, oldManifest), cancellationToken);
+            await WriteJsonAtomicallyAsync(Path.Combine(device.RootPath, ManifestFileName), manifest, cancellationToken);
+            await WriteJsonAtomicallyAsync(Path.Combine(device.RootPath, PlaylistListFileName), BuildExport(device, allSlots, manifest), cancellationToken);
         }
         catch (IOException ex)
         {
