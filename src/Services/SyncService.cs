@@ -145,7 +145,7 @@ public sealed class SyncService
             Directory.CreateDirectory(folder);
             var protectedPath = GetProtectedPath(device);
             var expectedTargets = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            var manifests = new List<TrackManifest>();
+            var savedTracks = new List<TrackManifest>();
             // Tracks are written in Order, and the layout assigns target names by position in that
             // order.
             var orderedTracks = slot.Tracks.OrderBy(t => t.Order).ToList();
@@ -175,18 +175,18 @@ public sealed class SyncService
                 finally { if (File.Exists(temp)) try { File.Delete(temp); } catch { } }
                 // Progress advances by the recorded size, not by the bytes actually read.
                 completedBytes += track.SizeBytes;
-                manifests.Add(new TrackManifest(track.Order, track.OriginalFileName, track.SizeBytes, track.LastWriteUtc.Ticks, Path.GetFileName(target)));
+                savedTracks.Add(new TrackManifest(track.Order, track.OriginalFileName, track.SizeBytes, track.LastWriteUtc.Ticks, Path.GetFileName(target)));
             }
 
             // Stale files are removed only after every new file is in place. The startup audio is
             // kept even if it lives in this folder.
             DeleteObsoleteFiles(folder, expectedTargets, protectedPath);
             // The startup audio is checked only when the config marks it required.
-            VerifyFolder(folder, manifests, protectedPath, device.Config.StartupAudio?.Required == true);
+            VerifyFolder(folder, savedTracks, protectedPath, device.Config.StartupAudio?.Required == true);
             // Manifest changes stay in memory until every dirty slot is done. If the sync fails
             // midway, the device manifest is unchanged and those slots are compared again next
             // time.
-            manifest.Playlists[slot.FolderName] = new PlaylistManifest { Name = slot.Name, Tracks = manifests };
+            manifest.Playlists[slot.FolderName] = new PlaylistManifest { Name = slot.Name, Tracks = savedTracks };
             manifest.HardwareId = device.Config.HardwareId;
             manifest.LastCompletedUtc = DateTime.UtcNow;
         }
