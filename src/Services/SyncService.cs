@@ -344,7 +344,7 @@ public sealed class SyncService
                     // the title falls back to the file name without its extension and the artist
                     // to a default text.
                     var track = s.Tracks.FirstOrDefault(x => x.Order == t.Order);
-                    return new TrackExportItem(t.Order, t.TargetFile, t.OriginalName, track?.Title ?? Path.GetFileNameWithoutExtension(t.OriginalName), track?.Artist ?? "未知创作者");
+                    return new TrackExportItem(t.Order, t.TargetFile, t.OriginalName, track?.Title ?? Path.GetFileNameWithoutExtension(t.OriginalName), track?.Artist ?? TrackItem.UnknownArtist);
                 }).ToList());
             }).ToList()
         };

@@ -398,9 +398,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             // PLAYLIST.TXT takes priority over 歌单清单.json. Both are parsed as JSON with
             // case-insensitive property names, and if neither exists every slot falls back to file
             // names.
-            var manifest = Path.Combine(device.RootPath, "PLAYLIST.TXT");
-            if (!File.Exists(manifest)) manifest = Path.Combine(device.RootPath, "歌单清单.json");
-            var export = File.Exists(manifest) ? JsonSerializer.Deserialize<PlaylistExportDocument>(File.ReadAllText(manifest), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) : null;
+            var exportPath = Path.Combine(device.RootPath, SyncService.PlaylistListFileName);
+            if (!File.Exists(exportPath)) exportPath = Path.Combine(device.RootPath, SyncService.LegacyPlaylistListFileName);
+            var export = File.Exists(exportPath) ? JsonSerializer.Deserialize<PlaylistExportDocument>(File.ReadAllText(exportPath), new JsonSerializerOptions { PropertyNameCaseInsensitive = true }) : null;
             foreach (var slot in Playlists)
             {
                 var exportSlot = export?.Playlists.FirstOrDefault(x => x.Folder == slot.FolderName);
