@@ -276,10 +276,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         if (ReferenceEquals(source, target) || IsSyncing) return;
         // Both states are captured before either Apply runs, because Apply clears Tracks. ToList
         // gives each snapshot its own list.
-        var state = Snapshot(source);
+        var sourceState = Snapshot(source);
         var targetState = Snapshot(target);
         Apply(source, targetState);
-        Apply(target, state);
+        Apply(target, sourceState);
         // Both slots are marked dirty even when their contents were identical.
         source.IsDirty = target.IsDirty = true;
         CanSafelyEject = false;
